@@ -1,0 +1,11 @@
+using System;
+using System.Threading.Tasks;
+
+namespace GALREVAN.Framework.Cache
+{
+    public interface ICacheService
+    {
+        Task<T> GetOrCreate<T>(string key, Func<Task<T>> factory);
+        void Remove(string key);
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore.Query;
+
+namespace GALREVAN.Framework.Common.Extensions
+{
+    public static class PredicateBuilder
+    {
+        public static Expression<Func<T, bool>> True<T>()
+        {
+            return x => true;
+        }
+
+        public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> left, Expression<Func<T, bool>> right)
+        {
+            var body = ReplacingExpressionVisitor.Replace(right.Parameters[0], left.Parameters[0], right.Body);
+            return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(left.Body, body), left.Parameters);
+        }
+    }
+}

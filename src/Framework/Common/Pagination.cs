@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace GALREVAN.Framework.Common
+{
+    public class Pagination<T>
+    {
+        public List<T> Content { get; set; }
+        public int CurrentPage { get; set; }
+        public int PageSize { get; set; }
+        public int TotalRecords { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GALREVAN.Framework.Entities.Interfaces
+{
+    public interface IImageEntity
+    {
+        string ImageUrl { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using GALREVAN.Framework.Entities.Metadata;
+
+namespace GALREVAN.Framework.Entities.Interfaces
+{
+    public interface IMetadataContentObjs
+    {
+        List<MetadataValue> MetadataContentObjs { get; set; }
+    }
+}
