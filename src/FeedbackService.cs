@@ -269,9 +269,9 @@ namespace GALREVAN.FeedbackService.Busines
                     _dataContext.Feedbacks.RemoveRange(entities);
                     await _dataContext.SaveChangesAsync();
                     transaction.Commit();
+                    entities.ForEach(x => InvalidCache(x.Id));
 
-                    // Returns the requested ids, including ones that did not exist; the cache is
-                    // not cleared for these deletions.
+                    // Returns the requested ids, including ones that did not exist.
                     return deleteIds;
                 }
                 catch (Exception ex)
@@ -413,12 +413,11 @@ namespace GALREVAN.FeedbackService.Busines
                 }
                 else
                 {
-                    // Conditions are ANDed, so two or more distinct values can never match one
-                    // row.
-                    var conditions = PredicateBuilder.True<FeedbackEntity>();
+                    // Conditions are ORed: a row matches any one of the listed statuses.
+                    var conditions = PredicateBuilder.False<FeedbackEntity>();
                     foreach (var searchStr in queryModel.StatusObjs.Select(x => (int)x))
                     {
-                        conditions = conditions.And(q => q.Status == searchStr);
+                        conditions = conditions.Or(q => q.Status == searchStr);
                     }
                     query = query.Where(conditions);
                 }
