@@ -78,7 +78,7 @@ namespace GALREVAN.FeedbackService.Busines.Tests
             Assert.NotNull(saved.CreatedOnDate);
             Assert.Equal(_actorId, saved.CreatedByUserId);
 
-            var batch = await Save(new FeedbackEntity { Subject = "two" }, new FeedbackEntity { Subject = "three" });
+            await Save(new FeedbackEntity { Subject = "two" }, new FeedbackEntity { Subject = "three" });
             Assert.Equal(new[] { "one", "three", "two" }, await Subjects(new FeedbackQueryModel()));
 
             saved.Subject = "changed";
