@@ -71,9 +71,10 @@ namespace GALREVAN.FeedbackService.Busines
         public virtual async Task<FeedbackEntity> FindAsync(Guid applicationId, Guid id)
         {
             var cacheKey = BuildCacheKey(id);
-            // Cached under the id alone, so the key does not include applicationId; a null result
-            // from the database is passed to GetOrCreate as well.
-            return await _cacheService.GetOrCreate(cacheKey, async () => await _dataContext.Feedbacks.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id));
+            // Cached under the id alone, so an entry cached for another application is not handed
+            // back; a null result from the database is passed to GetOrCreate as well.
+            var feedback = await _cacheService.GetOrCreate(cacheKey, async () => await _dataContext.Feedbacks.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id));
+            return feedback != null && feedback.ApplicationId == applicationId ? feedback : null;
         }
 
         public virtual async Task<FeedbackEntity> SaveAsync(Guid applicationId, FeedbackEntity feedback, Guid actorId)
@@ -233,6 +234,7 @@ namespace GALREVAN.FeedbackService.Busines
                 }
             }
             await _dataContext.SaveChangesAsync();
+            res.ForEach(x => InvalidCache(x.Id));
 
             return res;
         }
@@ -393,34 +395,30 @@ namespace GALREVAN.FeedbackService.Busines
 
             if (queryModel.StatusObjs != null && queryModel.StatusObjs.Any())
             {
-                // Only the first of Waiting, Open, Close, Reject found applies its range; other
-                // listed statuses are ignored then.
+                // Conditions are ORed: a row matches any one of the listed statuses, and each of
+                // Waiting, Open, Close, Reject listed adds its range.
+                var conditions = PredicateBuilder.False<FeedbackEntity>();
                 if (queryModel.StatusObjs.Any(x => x == StatusEnum.Waiting))
                 {
-                    query = query.Where(x => x.Status >= (int)StatusEnum.Waiting && x.Status < (int)StatusEnum.SubWaiting);
+                    conditions = conditions.Or(x => x.Status >= (int)StatusEnum.Waiting && x.Status < (int)StatusEnum.SubWaiting);
                 }
-                else if (queryModel.StatusObjs.Any(x => x == StatusEnum.Open))
+                if (queryModel.StatusObjs.Any(x => x == StatusEnum.Open))
                 {
-                    query = query.Where(x => x.Status == (int)StatusEnum.Open || x.Status == (int)StatusEnum.SubSendback_Open);
+                    conditions = conditions.Or(x => x.Status == (int)StatusEnum.Open || x.Status == (int)StatusEnum.SubSendback_Open);
                 }
-                else if (queryModel.StatusObjs.Any(x => x == StatusEnum.Close))
+                if (queryModel.StatusObjs.Any(x => x == StatusEnum.Close))
                 {
-                    query = query.Where(x => x.Status == (int)StatusEnum.Close || x.Status == (int)StatusEnum.SubClosed_Close);
+                    conditions = conditions.Or(x => x.Status == (int)StatusEnum.Close || x.Status == (int)StatusEnum.SubClosed_Close);
                 }
-                else if (queryModel.StatusObjs.Any(x => x == StatusEnum.Reject))
+                if (queryModel.StatusObjs.Any(x => x == StatusEnum.Reject))
                 {
-                    query = query.Where(x => x.Status == (int)StatusEnum.Reject || x.Status == (int)StatusEnum.SubRejected_Reject);
+                    conditions = conditions.Or(x => x.Status == (int)StatusEnum.Reject || x.Status == (int)StatusEnum.SubRejected_Reject);
                 }
-                else
+                foreach (var searchStr in queryModel.StatusObjs.Select(x => (int)x))
                 {
-                    // Conditions are ORed: a row matches any one of the listed statuses.
-                    var conditions = PredicateBuilder.False<FeedbackEntity>();
-                    foreach (var searchStr in queryModel.StatusObjs.Select(x => (int)x))
-                    {
-                        conditions = conditions.Or(q => q.Status == searchStr);
-                    }
-                    query = query.Where(conditions);
+                    conditions = conditions.Or(q => q.Status == searchStr);
                 }
+                query = query.Where(conditions);
             }
 
             if (queryModel.ParentId != null && queryModel.ParentId != Guid.Empty)

@@ -92,6 +92,7 @@ namespace GALREVAN.FeedbackService.Busines.Tests
             var saved = (await Save(new FeedbackEntity { Subject = "one" }))[0];
             Assert.Null(await Call(s => s.FindAsync(Guid.NewGuid(), saved.Id)));
             Assert.Equal("one", (await Call(s => s.FindAsync(_applicationId, saved.Id))).Subject);
+            Assert.Null(await Call(s => s.FindAsync(Guid.NewGuid(), saved.Id)));
         }
 
         [Fact]
@@ -162,8 +163,9 @@ namespace GALREVAN.FeedbackService.Busines.Tests
 
             Assert.Equal(new[] { "a" }, await Subjects(new FeedbackQueryModel { StatusObjs = new List<StatusEnum> { StatusEnum.Waiting } }));
             Assert.Equal(new[] { "b", "c" }, await Subjects(new FeedbackQueryModel { StatusObjs = new List<StatusEnum> { StatusEnum.Open } }));
+            Assert.Equal(new[] { "a", "b", "c" }, await Subjects(new FeedbackQueryModel { StatusObjs = new List<StatusEnum> { StatusEnum.Waiting, StatusEnum.Open } }));
             var queryModel = new FeedbackQueryModel { Status = (int)StatusEnum.Open, StatusObjs = new List<StatusEnum> { StatusEnum.SubWaiting } };
-            Assert.Equal(new[] { "b", "c" }, await Subjects(queryModel));
+            Assert.Equal(new[] { "b", "c", "d" }, await Subjects(queryModel));
             Assert.Equal(new[] { StatusEnum.SubWaiting, StatusEnum.Open }, queryModel.StatusObjs);
         }
 
