@@ -71,8 +71,8 @@ namespace GALREVAN.FeedbackService.Busines
         public virtual async Task<FeedbackEntity> FindAsync(Guid applicationId, Guid id)
         {
             var cacheKey = BuildCacheKey(id);
-            // Cached under the id alone, so an entry cached for another application is not handed
-            // back; a null result from the database is passed to GetOrCreate as well.
+            // Cached under the id alone, so the cached entry's ApplicationId is checked before it is
+            // handed back; a null result from the database is passed to GetOrCreate as well.
             var feedback = await _cacheService.GetOrCreate(cacheKey, async () => await _dataContext.Feedbacks.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id));
             return feedback != null && feedback.ApplicationId == applicationId ? feedback : null;
         }
@@ -414,9 +414,9 @@ namespace GALREVAN.FeedbackService.Busines
                 {
                     conditions = conditions.Or(x => x.Status == (int)StatusEnum.Reject || x.Status == (int)StatusEnum.SubRejected_Reject);
                 }
-                foreach (var searchStr in queryModel.StatusObjs.Select(x => (int)x))
+                foreach (var status in queryModel.StatusObjs.Select(x => (int)x))
                 {
-                    conditions = conditions.Or(q => q.Status == searchStr);
+                    conditions = conditions.Or(q => q.Status == status);
                 }
                 query = query.Where(conditions);
             }
